@@ -310,6 +310,40 @@ namespace Classmate_SMApi
         }
 
         /// <summary>
+        /// Copies nCount native recipients into an array of cSimpleMAPIRecipient; the caller still
+        /// owns the block.
+        /// </summary>
+        public static unsafe __Array MAPIRecipDesc2Obj(_winMapiRecipDesc* ptrBase, uint nCount)
+        {
+            __Array aRecips = new __Array();
+            uint l;
+
+            for (l = 0; l < nCount; l++)
+            {
+                XSharp.RT.Functions.AAdd(aRecips, new __Usual(new cSimpleMAPIRecipient(XSharp.RT.Functions.Psz2String(ptrBase[l].lpszName),
+                    XSharp.RT.Functions.Psz2String(ptrBase[l].lpszAddress), ptrBase[l].ulRecipClass)));
+            }
+            return aRecips;
+        }
+
+        /// <summary>
+        /// Copies nCount native attachments into an array of cSimpleMAPIFileAttachment, each with
+        /// its full path.
+        /// </summary>
+        public static unsafe __Array MAPIFileDesc2Obj(_winMapiFileDesc* ptrBase, uint nCount)
+        {
+            __Array aFiles = new __Array();
+            uint l;
+
+            for (l = 0; l < nCount; l++)
+            {
+                XSharp.RT.Functions.AAdd(aFiles, new __Usual(new cSimpleMAPIFileAttachment(XSharp.RT.Functions.Psz2String(ptrBase[l].lpszPathName),
+                    ptrBase[l].nPosition, ptrBase[l].flFlags)));
+            }
+            return aFiles;
+        }
+
+        /// <summary>
         /// Returns null for an empty array or for anything that is neither an array nor an object;
         /// otherwise a zeroed block of 24 bytes per attachment, which the caller frees with
         /// FreeMAPIFileDesc.
