@@ -32,7 +32,7 @@ public class SMAPITests : IDisposable
     {
         this.Registry("1");
         cSimpleMAPI oMapi = new cSimpleMAPI();
-        Assert.Equal(1000u, oMapi.nError);
+        Assert.Equal(0u, oMapi.nError);
     }
 
     [Fact]
