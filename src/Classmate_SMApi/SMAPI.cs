@@ -246,9 +246,9 @@ namespace Classmate_SMApi
                 {
                     XSharp.RT.Functions.MemFree((IntPtr)posMsg->lpszFileName);
                 }
-                // Steps through the block with the same 24-byte stride used when it was allocated;
+                // Steps through the block with the same entry-sized stride used when it was allocated;
                 // nCount must not exceed the number of entries allocated.
-                posMsg = (_winMapiFileDesc*)((byte*)posMsg + 24);
+                posMsg = (_winMapiFileDesc*)((byte*)posMsg + sizeof(_winMapiFileDesc));
                 nCount--;
             }
             XSharp.RT.Functions.MemFree((IntPtr)ptrBase);
@@ -276,9 +276,9 @@ namespace Classmate_SMApi
                     XSharp.RT.Functions.MemFree((IntPtr)posMsg->lpszAddress);
                 }
 
-                // The stride must equal the 24 bytes per entry used by Obj2MAPIRecipDesc; with 3
-                // entries the walk covers bytes 0, 24 and 48.
-                posMsg = (_winMapiRecipDesc*)((byte*)posMsg + 24);
+                // The stride must equal the entry size used by Obj2MAPIRecipDesc; with 3
+                // entries the walk covers entries 0, 1 and 2.
+                posMsg = (_winMapiRecipDesc*)((byte*)posMsg + sizeof(_winMapiRecipDesc));
                 nCount--;
             }
             XSharp.RT.Functions.MemFree((IntPtr)ptrBase);
@@ -345,7 +345,7 @@ namespace Classmate_SMApi
 
         /// <summary>
         /// Returns null for an empty array or for anything that is neither an array nor an object;
-        /// otherwise a zeroed block of 24 bytes per attachment, which the caller frees with
+        /// otherwise a zeroed block of one entry per attachment, which the caller frees with
         /// FreeMAPIFileDesc.
         /// </summary>
         public static unsafe void* Obj2MAPIFileDesc(__Usual aFiles)
@@ -357,7 +357,7 @@ namespace Classmate_SMApi
             // Is this an Array?
             if (XSharp.RT.Functions.UsualType(aFiles) == ARRAY)
             {
-                // For example, 3 files allocate 72 bytes, and after the decrement the loop runs l
+                // For example, 3 files allocate 3 entries, and after the decrement the loop runs l
                 // = 0..2.
                 wMemSize = XSharp.RT.Functions.ALen((__Array)aFiles);
                 // Any Content in the Array?
@@ -369,7 +369,7 @@ namespace Classmate_SMApi
                 }
 
                 // Allocate the Memory Block
-                ptr2 = (_winMapiFileDesc*)(void*)XSharp.RT.Functions.MemAlloc(24 * wMemSize);
+                ptr2 = (_winMapiFileDesc*)(void*)XSharp.RT.Functions.MemAlloc((uint)sizeof(_winMapiFileDesc) * wMemSize);
                 // Zeroing the block leaves unset pointer fields null, which the free routine
                 // relies on to skip them.
                 posMsg = ptr2;
@@ -379,7 +379,7 @@ namespace Classmate_SMApi
                 }
 
                 // Clear the Memory Block
-                XSharp.RT.Functions.MemClear((IntPtr)ptr2, 24 * wMemSize);
+                XSharp.RT.Functions.MemClear((IntPtr)ptr2, (uint)sizeof(_winMapiFileDesc) * wMemSize);
 
                 // Transfer the Array Content to the structure
                 wMemSize--;
@@ -389,19 +389,19 @@ namespace Classmate_SMApi
                 {
                     // The cast expects every array element to be a cSimpleMAPIFileAttachment.
                     SetMAPIFileDesc(posMsg, (cSimpleMAPIFileAttachment)__Usual.ToObject(((__Array)aFiles)[(int)l]));
-                    posMsg = (_winMapiFileDesc*)((byte*)posMsg + 24);
+                    posMsg = (_winMapiFileDesc*)((byte*)posMsg + sizeof(_winMapiFileDesc));
                 }
             }
             // Is it a single Object?
             else if (XSharp.RT.Functions.UsualType(aFiles) == OBJECT)
             {
-                ptr2 = (_winMapiFileDesc*)(void*)XSharp.RT.Functions.MemAlloc(24);
+                ptr2 = (_winMapiFileDesc*)(void*)XSharp.RT.Functions.MemAlloc((uint)sizeof(_winMapiFileDesc));
                 posMsg = ptr2;
                 if ((IntPtr)ptr2 == IntPtr.Zero)
                 {
                     Classmate_Function.Functions.ThrowOutOfMemoryError("GUI");
                 }
-                XSharp.RT.Functions.MemClear((IntPtr)ptr2, 24);
+                XSharp.RT.Functions.MemClear((IntPtr)ptr2, (uint)sizeof(_winMapiFileDesc));
                 SetMAPIFileDesc(posMsg, (cSimpleMAPIFileAttachment)__Usual.ToObject(aFiles));
             }
 
@@ -421,8 +421,8 @@ namespace Classmate_SMApi
             // Is this an Array?
             if (XSharp.RT.Functions.UsualType(aRecipients) == ARRAY)
             {
-                // For example, 2 recipients allocate 48 bytes, and the loop fills offsets 0 and
-                // 24.
+                // For example, 2 recipients allocate 2 entries, and the loop fills entries 0 and
+                // 1.
                 wMemSize = XSharp.RT.Functions.ALen((__Array)aRecipients);
 
                 // Any Content in the Array?
@@ -434,7 +434,7 @@ namespace Classmate_SMApi
                 }
 
                 // Allocate the Memory Block
-                ptr2 = (_winMapiRecipDesc*)(void*)XSharp.RT.Functions.MemAlloc(24 * wMemSize);
+                ptr2 = (_winMapiRecipDesc*)(void*)XSharp.RT.Functions.MemAlloc((uint)sizeof(_winMapiRecipDesc) * wMemSize);
                 posMsg = ptr2;
                 if ((IntPtr)ptr2 == IntPtr.Zero)
                 {
@@ -442,7 +442,7 @@ namespace Classmate_SMApi
                 }
 
                 // Clear the Memory Block
-                XSharp.RT.Functions.MemClear((IntPtr)ptr2, 24 * wMemSize);
+                XSharp.RT.Functions.MemClear((IntPtr)ptr2, (uint)sizeof(_winMapiRecipDesc) * wMemSize);
 
                 // Transfer the Array Content to the structure
                 wMemSize--;
@@ -450,19 +450,19 @@ namespace Classmate_SMApi
                 {
                     // The cast expects every array element to be a cSimpleMAPIRecipient.
                     SetMAPIRecipDesc(posMsg, (cSimpleMAPIRecipient)__Usual.ToObject(((__Array)aRecipients)[(int)l]));
-                    posMsg = (_winMapiRecipDesc*)((byte*)posMsg + 24);
+                    posMsg = (_winMapiRecipDesc*)((byte*)posMsg + sizeof(_winMapiRecipDesc));
                 }
             }
             // Is it a single Object?
             else if (XSharp.RT.Functions.UsualType(aRecipients) == OBJECT)
             {
-                ptr2 = (_winMapiRecipDesc*)(void*)XSharp.RT.Functions.MemAlloc(24);
+                ptr2 = (_winMapiRecipDesc*)(void*)XSharp.RT.Functions.MemAlloc((uint)sizeof(_winMapiRecipDesc));
                 posMsg = ptr2;
                 if ((IntPtr)ptr2 == IntPtr.Zero)
                 {
                     Classmate_Function.Functions.ThrowOutOfMemoryError("GUI");
                 }
-                XSharp.RT.Functions.MemClear((IntPtr)ptr2, 24);
+                XSharp.RT.Functions.MemClear((IntPtr)ptr2, (uint)sizeof(_winMapiRecipDesc));
                 SetMAPIRecipDesc(posMsg, (cSimpleMAPIRecipient)__Usual.ToObject(aRecipients));
             }
 
@@ -797,7 +797,7 @@ namespace Classmate
             // Builds a one-entry native block from the recipient and frees it again after the
             // call, count 1.
             uint _hWnd = this._GethWnd(oParentWindow);
-            _winMapiRecipDesc* ptrRecip = (_winMapiRecipDesc*)Classmate_SMApi.Functions.Obj2MAPIRecipDesc((__Usual)(object)oRecip);
+            _winMapiRecipDesc* ptrRecip = (_winMapiRecipDesc*)Classmate_SMApi.Functions.Obj2MAPIRecipDesc(new __Usual(oRecip));
 
             this.nError = Classmate_SMApi.Functions.MAPIDetails(this.hSession, _hWnd, ptrRecip, nFlags, 0);
             Classmate_SMApi.Functions.FreeMAPIRecipDesc(ptrRecip, 1);
