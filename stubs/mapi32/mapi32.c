@@ -234,13 +234,12 @@ static MapiRecipDesc *lookup(const char *dir, const char *name, const char *addr
         free(line);
         fclose(f);
     }
-    if (exact || partials != 1) {
+    if (!exact && partials == 1)
+        exact = partial;
+    else
         free(partial);
-        *rc = exact ? SUCCESS_SUCCESS : partials ? MAPI_E_AMBIGUOUS_RECIPIENT : MAPI_E_UNKNOWN_RECIPIENT;
-        return exact;
-    }
-    *rc = SUCCESS_SUCCESS;
-    return partial;
+    *rc = exact ? SUCCESS_SUCCESS : partials ? MAPI_E_AMBIGUOUS_RECIPIENT : MAPI_E_UNKNOWN_RECIPIENT;
+    return exact;
 }
 
 ULONG MAPILogon(ULONG ulUIParam, const char *lpszProfileName, const char *lpszPassword, ULONG flFlags, ULONG ulReserved,
