@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using Classmate;
 using XSharp;
 using Xunit;
@@ -64,6 +65,19 @@ public unsafe class SMAPITests : IDisposable
     }
 
     [Fact]
+    public void NoCallReachesTheLibraryOnceItIsFreed()
+    {
+        cSimpleMAPI oMapi = this.LogOn();
+        // A second reference keeps the library mapped, so a call through a stale pointer would succeed.
+        IntPtr hKeep = NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, "MAPI32.DLL"));
+        Classmate_SMApi.Functions._UnLoadMapiDLL(null, EventArgs.Empty);
+        Assert.False(oMapi.Logoff());
+        Assert.Equal(1000u, oMapi.nError);
+        Assert.Equal(0u, new cSimpleMAPI().nError);
+        NativeLibrary.Free(hKeep);
+    }
+
+    [Fact]
     public void ConstructorWithoutTheMapiValueGives1001()
     {
         this.Registry(null);
@@ -81,6 +95,11 @@ public unsafe class SMAPITests : IDisposable
     {
         cSimpleMAPI oMapi = this.LogOn();
         Assert.True(oMapi.IsLoggedOn);
+        // Each logon releases the session before it, so more logons than MAPI has sessions succeed.
+        for (int i = 0; i < 64; i++)
+        {
+            Assert.True(oMapi.Logon(null, this.cMailbox, "", 0));
+        }
         Assert.True(oMapi.Logoff());
         Assert.False(oMapi.IsLoggedOn);
     }

@@ -14,8 +14,8 @@ namespace Classmate_SMApi
         /// </summary>
         public static void* hMapiDLL;
         /// <summary>
-        /// Each entry point stays IntPtr.Zero when the library does not export it, and the matching
-        /// wrapper then returns 1000 instead of calling through.
+        /// Each entry point stays IntPtr.Zero when the library does not export it or has been freed,
+        /// and the matching wrapper then returns 1000 instead of calling through.
         /// </summary>
         public static IntPtr pfMapiAddress;
         public static IntPtr pfMapiDeleteMail;
@@ -110,7 +110,7 @@ namespace Classmate_SMApi
 
         /// <summary>
         /// Clears the handle even when it was already null, which lets _LoadMAPIDLL load again
-        /// afterwards.
+        /// afterwards, and the entry points, so no later call reaches the freed library.
         /// </summary>
         public static unsafe void _UnLoadMapiDLL(object o, EventArgs e)
         {
@@ -119,6 +119,16 @@ namespace Classmate_SMApi
                 VOWin32APILibrary.Functions.FreeLibrary(Globals.hMapiDLL);
             }
             Globals.hMapiDLL = (void*)IntPtr.Zero;
+            Globals.pfMapiAddress = IntPtr.Zero;
+            Globals.pfMapiDeleteMail = IntPtr.Zero;
+            Globals.pfMapiDetails = IntPtr.Zero;
+            Globals.pfMapiFindNext = IntPtr.Zero;
+            Globals.pfMapiFreeBuffer = IntPtr.Zero;
+            Globals.pfMapiLogoff = IntPtr.Zero;
+            Globals.pfMapiLogon = IntPtr.Zero;
+            Globals.pfMapiReadMail = IntPtr.Zero;
+            Globals.pfMapiResolveName = IntPtr.Zero;
+            Globals.pfMapiSendMail = IntPtr.Zero;
         }
 
         public static unsafe uint MAPIAddress(uint lhSession, int ulUIParam, __Psz pszCaption, uint nEditFields, __Psz pszLabels,
@@ -892,6 +902,9 @@ namespace Classmate
             uint _hWnd = this._GethWnd(oParentWindow);
             __Psz pszProfile, pszPassword;
             uint hNewSession;
+
+            // A session still open is logged off first, so its handle is not lost.
+            this.Logoff();
 
             // Covert the Strings
             pszProfile = XSharp.RT.Functions.StringAlloc(cProfile);
