@@ -43,17 +43,17 @@ namespace Classmate_SMApi
         /// this delegate without any signature checking.
         /// </summary>
         internal unsafe delegate uint MapiAddress(uint lhSession, int ulUIParam, __Psz pszCaption, uint nEditFields, __Psz pszLabels,
-            uint nRecips, void* ptrRecips, uint flFlags, uint ulReserved, void* ptrNewRecips, void* lpMapiRecipDesc);
+            uint nRecips, void* ptrRecips, uint flFlags, uint ulReserved, void* lpnNewRecips, void* lppNewRecips);
         internal delegate uint MapiDeleteMail(uint lhSession, uint ulUIParam, __Psz pszMessageID, uint flag, uint ulReserved);
         internal unsafe delegate uint MapiDetails(uint lhSession, uint ulUIParam, void* lpRecip, uint flFlags, uint ulReserved);
         internal delegate uint MapiFindNext(uint lhSession, uint ulUIParam, __Psz pszMessageType, __Psz pszSeedMessageID,
-            uint flFags, uint ulReserved, __Psz pszMessageID);
+            uint flFlags, uint ulReserved, __Psz pszMessageID);
         internal unsafe delegate uint MapiFreeBuffer(void* pv);
         internal delegate uint MapiLogoff(uint lhSession, uint ulUIParam, uint flags, uint ulReserved);
         internal unsafe delegate uint MapiLogon(uint ulUIParam, __Psz lpszProfileName, __Psz lpszPassword, uint flFlags, uint ulReserved,
             void* lplhSession);
         internal unsafe delegate uint MapiReadMail(uint lhSession, uint ulUIParam, __Psz pszMessageID, uint flFlags, uint ulReserved, void* ptrMessage);
-        internal unsafe delegate uint MapiResolveName(uint lhSession, uint ulUlParam, __Psz lpszName, uint flFlags, uint ulReserved,
+        internal unsafe delegate uint MapiResolveName(uint lhSession, uint ulUIParam, __Psz lpszName, uint flFlags, uint ulReserved,
             void* ptrRecip);
         internal unsafe delegate uint MapiSendMail(uint lhSession, uint ulUIParam, void* lpMapiMessage, uint flFlags, uint ulReserved);
 
@@ -132,8 +132,8 @@ namespace Classmate_SMApi
         }
 
         public static unsafe uint MAPIAddress(uint lhSession, int ulUIParam, __Psz pszCaption, uint nEditFields, __Psz pszLabels,
-            uint nRecips, void* ptrRecips, uint flFlags, uint ulReserved, void* ptrNewRecips,
-            void* lpMapiRecipDesc)
+            uint nRecips, void* ptrRecips, uint flFlags, uint ulReserved, void* lpnNewRecips,
+            void* lppNewRecips)
         {
             // 1000 is this module's own code for an entry point that was not resolved, and it lies
             // outside the MAPI codes listed in cSimpleMAPI; ErrorText gives an empty string for
@@ -143,7 +143,7 @@ namespace Classmate_SMApi
                 return 1000u;
             }
             return _GetDelegate<MapiAddress>(Globals.pfMapiAddress)(lhSession, ulUIParam, pszCaption, nEditFields, pszLabels, nRecips,
-                ptrRecips, flFlags, ulReserved, ptrNewRecips, lpMapiRecipDesc);
+                ptrRecips, flFlags, ulReserved, lpnNewRecips, lppNewRecips);
         }
 
         public static uint MAPIDeleteMail(uint lhSession, uint ulUIParam, __Psz pszMessageID, uint flFlags, uint ulReserved)
@@ -213,14 +213,14 @@ namespace Classmate_SMApi
             return _GetDelegate<MapiReadMail>(Globals.pfMapiReadMail)(lhSession, ulUIParam, pszMessageID, flFlags, ulReserved, ptrMessage);
         }
 
-        public static unsafe uint MAPIResolveName(uint lhSession, uint ulUlParam, __Psz lpszName, uint flFlags, uint ulReserved,
+        public static unsafe uint MAPIResolveName(uint lhSession, uint ulUIParam, __Psz lpszName, uint flFlags, uint ulReserved,
             void* ptrRecip)
         {
             if (Globals.pfMapiResolveName == IntPtr.Zero)
             {
                 return 1000u;
             }
-            return _GetDelegate<MapiResolveName>(Globals.pfMapiResolveName)(lhSession, ulUlParam, lpszName, flFlags, ulReserved, ptrRecip);
+            return _GetDelegate<MapiResolveName>(Globals.pfMapiResolveName)(lhSession, ulUIParam, lpszName, flFlags, ulReserved, ptrRecip);
         }
 
         public static unsafe uint MAPISendMail(uint lhSession, uint ulUIParam, void* lpMapiMessage, uint flFlags, uint ulReserved)
@@ -992,10 +992,10 @@ namespace Classmate
 
         /// <summary>Continues or starts the MAPIResolveName</summary>.
         /// Original Signature:<br/>
-        /// FUNCTION MAPIResolveName(lhSession AS DWORD , ulUlParam AS DWORD , lpszName AS PSZ , flFlags AS DWORD , ulReserved AS DWORD , lppRecip AS PTR) AS DWORD<br/>
+        /// FUNCTION MAPIResolveName(lhSession AS DWORD , ulUIParam AS DWORD , lpszName AS PSZ , flFlags AS DWORD , ulReserved AS DWORD , lppRecip AS PTR) AS DWORD<br/>
         /// Marshaled Parameters:<br/>
         ///    hSession AS DWORD<br/>
-        ///    ulUlParam AS DWORD<br/>
+        ///    ulUIParam AS DWORD<br/>
         ///    lpszName AS PSZ<br/>
         ///    flFlags AS DWORD<br/>
         ///    ulReserved AS DWORD<br/>
