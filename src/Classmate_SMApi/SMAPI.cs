@@ -71,7 +71,7 @@ namespace Classmate_SMApi
         /// </summary>
         internal static T _GetDelegate<T>(IntPtr p)
         {
-            return (T)(object)Marshal.GetDelegateForFunctionPointer(p, typeof(T));
+            return Marshal.GetDelegateForFunctionPointer<T>(p);
         }
 
         /// <summary>
@@ -118,7 +118,7 @@ namespace Classmate_SMApi
             {
                 VOWin32APILibrary.Functions.FreeLibrary(Globals.hMapiDLL);
             }
-            Globals.hMapiDLL = (void*)IntPtr.Zero;
+            Globals.hMapiDLL = null;
             Globals.pfMapiAddress = IntPtr.Zero;
             Globals.pfMapiDeleteMail = IntPtr.Zero;
             Globals.pfMapiDetails = IntPtr.Zero;
@@ -248,11 +248,11 @@ namespace Classmate_SMApi
             {
                 // These strings were allocated with StringAlloc, so they go back to MemFree rather
                 // than MAPIFreeBuffer, and null fields are skipped.
-                if (!(posMsg->lpszPathName == default(__Psz)))
+                if (posMsg->lpszPathName != default(__Psz))
                 {
                     XSharp.RT.Functions.MemFree((IntPtr)posMsg->lpszPathName);
                 }
-                if (!(posMsg->lpszFileName == default(__Psz)))
+                if (posMsg->lpszFileName != default(__Psz))
                 {
                     XSharp.RT.Functions.MemFree((IntPtr)posMsg->lpszFileName);
                 }
@@ -277,11 +277,11 @@ namespace Classmate_SMApi
             }
             while (nCount > 0)
             {
-                if (!(posMsg->lpszName == default(__Psz)))
+                if (posMsg->lpszName != default(__Psz))
                 {
                     XSharp.RT.Functions.MemFree((IntPtr)posMsg->lpszName);
                 }
-                if (!(posMsg->lpszAddress == default(__Psz)))
+                if (posMsg->lpszAddress != default(__Psz))
                 {
                     XSharp.RT.Functions.MemFree((IntPtr)posMsg->lpszAddress);
                 }
@@ -588,8 +588,7 @@ namespace Classmate
             get
             {
                 string cText = "";
-                uint ndwError = this.nError;
-                switch (ndwError)
+                switch (this.nError)
                 {
                     case MAPI_E_AMBIGUOUS_RECIPIENT:
                         cText = "A recipient matched more than one of the recipient descriptor structures and MAPI_DIALOG was not set.";
@@ -663,7 +662,7 @@ namespace Classmate
                 xRet = oReg.GetValue(pKey, "MAPI");
                 oReg.CloseKey(pKey);
                 // Only the string "1" counts as registered; any other value or type gives 1001.
-                if (XSharp.RT.Functions.IsString(xRet) && xRet == (__Usual)"1")
+                if (XSharp.RT.Functions.IsString(xRet) && xRet == "1")
                 {
                     // Second, we can load MAPI32.DLL
                     if (Classmate_SMApi.Functions._LoadMAPIDLL())
@@ -704,11 +703,11 @@ namespace Classmate
         /// </summary>
         public virtual unsafe uint _GethWnd(cWindow oParentWindow)
         {
-            if ((object)oParentWindow == null)
+            if (oParentWindow == null)
             {
                 return 0u;
             }
-            return (uint)((cBaseWindow)oParentWindow).Handle(0u);
+            return (uint)oParentWindow.Handle(0u);
         }
 
         /// <summary>Continues or starts the MAPIAddress</summary>.
@@ -734,7 +733,7 @@ namespace Classmate
             // Converts aRecips into a native block for the dialog and, on success, replaces the
             // contents of aRecips with the recipients the dialog returned.
             uint _hWnd = this._GethWnd(oParentWindow), nRecipCount = 0;
-            _winMapiRecipDesc* ptrBase = (_winMapiRecipDesc*)Classmate_SMApi.Functions.Obj2MAPIRecipDesc((__Usual)aRecips);
+            _winMapiRecipDesc* ptrBase = (_winMapiRecipDesc*)Classmate_SMApi.Functions.Obj2MAPIRecipDesc(aRecips);
             __Psz pszCaption = XSharp.RT.Functions.StringAlloc(cCaption);
             _winMapiRecipDesc* ptrNewRecips;
 
@@ -834,7 +833,6 @@ namespace Classmate
             string cConvId = "";
             void* ptr2MessageID;
 
-            cConvId = "";
             // A zeroed 512-byte buffer that MAPI writes the found ID into; the ID must fit within
             // it.
             ptr2MessageID = (void*)XSharp.RT.Functions.MemAlloc(512);
@@ -1015,11 +1013,11 @@ namespace Classmate
 
             if (this.nError == SUCCESS_SUCCESS)
             {
-                if (!(ptrRecip->lpszName == default(__Psz)))
+                if (ptrRecip->lpszName != default(__Psz))
                 {
                     oRecipient.cName = XSharp.RT.Functions.Psz2String(ptrRecip->lpszName);
                 }
-                if (!(ptrRecip->lpszAddress == default(__Psz)))
+                if (ptrRecip->lpszAddress != default(__Psz))
                 {
                     oRecipient.cAddress = XSharp.RT.Functions.Psz2String(ptrRecip->lpszAddress);
                 }
@@ -1054,9 +1052,9 @@ namespace Classmate
             __Usual nPosition = nArgs >= 2 ? args[1] : __Usual._NIL;
             __Usual nFlags = nArgs >= 3 ? args[2] : __Usual._NIL;
 
-            XSharp.RT.Functions.Default(ref cFullFileName, (__Usual)"");
-            XSharp.RT.Functions.Default(ref nPosition, (__Usual)(-1));
-            XSharp.RT.Functions.Default(ref nFlags, (__Usual)0);
+            XSharp.RT.Functions.Default(ref cFullFileName, "");
+            XSharp.RT.Functions.Default(ref nPosition, -1);
+            XSharp.RT.Functions.Default(ref nFlags, 0);
             this.cFile = (string)cFullFileName;
             this.nPosition = (int)nPosition;
             this.nFlags = (uint)nFlags;

@@ -90,9 +90,9 @@ namespace Classmate
             __Usual cAddress = nArgs >= 2 ? args[1] : __Usual._NIL;
             __Usual nClass = nArgs >= 3 ? args[2] : __Usual._NIL;
 
-            XSharp.RT.Functions.Default(ref cName, (__Usual)"");
-            XSharp.RT.Functions.Default(ref cAddress, (__Usual)"");
-            XSharp.RT.Functions.Default(ref nClass, (__Usual)1);
+            XSharp.RT.Functions.Default(ref cName, "");
+            XSharp.RT.Functions.Default(ref cAddress, "");
+            XSharp.RT.Functions.Default(ref nClass, 1);
             this.cName = (string)cName;
             this.cAddress = (string)cAddress;
             this.nClass = (uint)nClass;
