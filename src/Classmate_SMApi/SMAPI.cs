@@ -580,7 +580,7 @@ namespace Classmate
         /// <summary>The MAPI Error Code.</summary>
         public uint nError;
 
-        /// <summary>Retrieves the Text for the encountered nError</summary>.
+        /// <summary>Retrieves the Text for the encountered nError.</summary>
         public virtual string ErrorText
         {
             // Codes with no case here, including this module's own 1000 and 1001, give an empty
@@ -637,7 +637,7 @@ namespace Classmate
             }
         }
 
-        /// <summary>Wether or not the Simple MAPI Session is logged on.</summary>.
+        /// <summary>Whether or not the Simple MAPI Session is logged on.</summary>
         public virtual bool IsLoggedOn
         {
             get { return this.hSession != 0; }
@@ -710,7 +710,7 @@ namespace Classmate
             return (uint)oParentWindow.Handle(0u);
         }
 
-        /// <summary>Continues or starts the MAPIAddress</summary>.
+        /// <summary>Continues or starts the MAPIAddress.</summary>
         /// Original Signature:<br/>
         /// FUNCTION MAPIAddress(lhSession AS DWORD , ulUIParam AS DWORD , lpszCaption AS PSZ , nEditFields AS DWORD , lpszLabels AS PSZ , nRecips AS DWORD , lpMapiRecipDesc AS PTR , flFlags AS DWORD , ulReserved AS DWORD , lpnNewRecips AS PTR , lppNewRecips AS PTR) AS DWORD<br/>
         /// Marshaled Parameters:<br/>
@@ -768,7 +768,7 @@ namespace Classmate
             return this.nError == SUCCESS_SUCCESS;
         }
 
-        /// <summary>Continues or starts the MAPIDeleteMail</summary>.
+        /// <summary>Continues or starts the MAPIDeleteMail.</summary>
         /// Original Signature:<br/>
         /// FUNCTION MAPIDeleteMail(lhSession AS DWORD , ulUIParam AS DWORD , lpszMessageID AS PSZ , flags AS DWORD , ulReserved AS DWORD) AS DWORD<br/>
         /// Marshaled Parameters:<br/>
@@ -790,7 +790,7 @@ namespace Classmate
             return this.nError == SUCCESS_SUCCESS;
         }
 
-        /// <summary>Continues or starts the MAPIDetails</summary>.
+        /// <summary>Continues or starts the MAPIDetails.</summary>
         /// Original Signature:<br/>
         /// FUNCTION MAPIDetails(lhSession AS DWORD , ulUIParam AS DWORD , lpRecip AS PTR , flFlags AS DWORD , ulReserved AS DWORD) AS DWORD<br/>
         /// Marshaled Parameters:<br/>
@@ -814,7 +814,7 @@ namespace Classmate
             return this.nError == SUCCESS_SUCCESS;
         }
 
-        /// <summary>Continues or starts the MAPIFindNext</summary>.
+        /// <summary>Continues or starts the MAPIFindNext.</summary>
         /// Original Signature:<br/>
         /// FUNCTION MAPIFindNext(lhSession AS DWORD , ulUIParam AS DWORD , lpszMessageType AS PSZ , lpszSeedMessageID AS PSZ , flFlags AS DWORD , ulReserved AS DWORD , lpszMessageID AS PSZ) AS DWORD<br/>
         /// Marshaled Parameters:<br/>
@@ -904,7 +904,7 @@ namespace Classmate
             // A session still open is logged off first, so its handle is not lost.
             this.Logoff();
 
-            // Covert the Strings
+            // Convert the Strings
             pszProfile = XSharp.RT.Functions.StringAlloc(cProfile);
             pszPassword = XSharp.RT.Functions.StringAlloc(cPassword);
 
@@ -919,7 +919,7 @@ namespace Classmate
             return this.nError == SUCCESS_SUCCESS;
         }
 
-        /// <summary>Continues or starts the MAPIReadMail</summary>.
+        /// <summary>Continues or starts the MAPIReadMail.</summary>
         /// Original Signature:<br/>
         /// FUNCTION MAPIReadMail(lhSession AS DWORD , ulUIParam AS DWORD , lpszMessageID AS PSZ , flFlags AS DWORD , ulReserved AS DWORD , lppMessage AS PTR) AS DWORD<br/>
         /// Marshaled Parameters:<br/>
@@ -988,7 +988,7 @@ namespace Classmate
             }
         }
 
-        /// <summary>Continues or starts the MAPIResolveName</summary>.
+        /// <summary>Continues or starts the MAPIResolveName.</summary>
         /// Original Signature:<br/>
         /// FUNCTION MAPIResolveName(lhSession AS DWORD , ulUIParam AS DWORD , lpszName AS PSZ , flFlags AS DWORD , ulReserved AS DWORD , lppRecip AS PTR) AS DWORD<br/>
         /// Marshaled Parameters:<br/>
